@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
@@ -98,6 +100,82 @@ namespace eRxQRCodeGenerator
         public int ErrorLevel { get; set; } = 0; // ★今回は 0 固定（Lのみ）
 
         public int ModuleSize { get; set; } = 3;
+
+        /// <summary>
+        /// Turns prescription text into PNG images: one symbol of Version when the data fits,
+        /// otherwise a structured-append series. Failures come back in ErrorMessage.
+        /// </summary>
+        public QrResult Generate(string text)
+        {
+            var result = new QrResult();
+            try
+            {
+                LicenseManager.Initialize();
+
+                if (!_nativeInitialized)
+                {
+                    NativeDllLoader.Initialize();
+                    _nativeInitialized = true;
+                }
+
+                byte[] data = ShiftJisStrict.GetBytes(NormalizeForJahis(text));
+
+                // libqrencodeは収まらないとバージョンを自動で上げるため、上がったら分割に回す
+                IntPtr qrPtr = QRcode_encodeData(data.Length, data, Version, ErrorLevel);
+                if (qrPtr != IntPtr.Zero)
+                {
+                    try
+                    {
+                        if (Marshal.PtrToStructure<QRCodeData>(qrPtr).version <= Version)
+                        {
+                            result.Images.Add(RenderPng(qrPtr));
+                            return result;
+                        }
+                    }
+                    finally
+                    {
+                        QRcode_free(qrPtr);
+                    }
+                }
+
+                // 構造的連接（複数シンボルに分割）
+                IntPtr list = QRcode_encodeDataStructured(data.Length, data, Version, ErrorLevel);
+                if (list == IntPtr.Zero)
+                {
+                    result.ErrorMessage = "QRコードの生成に失敗しました。";
+                    return result;
+                }
+
+                try
+                {
+                    for (IntPtr entry = list; entry != IntPtr.Zero;)
+                    {
+                        var node = Marshal.PtrToStructure<QRCodeList>(entry);
+                        result.Images.Add(RenderPng(node.code));
+                        entry = node.next;
+                    }
+                }
+                finally
+                {
+                    QRcode_List_free(list);
+                }
+            }
+            catch (Exception ex)
+            {
+                result.Images.Clear();
+                result.ErrorMessage = ex.Message;
+            }
+
+            return result;
+        }
+
+        private byte[] RenderPng(IntPtr qrPtr)
+        {
+            using var bmp = Render(qrPtr, ModuleSize);
+            using var ms = new MemoryStream();
+            bmp.Save(ms, ImageFormat.Png);
+            return ms.ToArray();
+        }
 
         private string NormalizeForJahis(string input)
         {
