@@ -97,7 +97,7 @@ namespace eRxQRCodeGenerator
 
         public int Version { get; set; } = 11; // 11はJAHISレセQRで一般的
 
-        public int ErrorLevel { get; set; } = 0; // ★今回は 0 固定（Lのみ）
+        public int ErrorLevel { get; set; } = 0; // 0 固定（Lのみ）
 
         public int ModuleSize { get; set; } = 3;
 
@@ -179,7 +179,7 @@ namespace eRxQRCodeGenerator
 
         private string NormalizeForJahis(string input)
         {
-            // ★統合（Unicode → JIS寄り）
+            // 統合（Unicode → JIS寄り）
             foreach (var pair in ItaiToStandard)
                 input = input.Replace(pair.Key, pair.Value);
 
