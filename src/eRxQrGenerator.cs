@@ -308,10 +308,10 @@ namespace eRxQRCodeGenerator
 
             // 下端の余白部分に中央配置
             float x = (bmpWidth - textSize.Width) / 2;
-            float scanLine = 2;
+            float bottomMargin = 2;
             // The label sits two pixels above the bottom edge, inside the extra trial rows and
             // clear of the quiet zone.
-            float y = bmpHeight - textSize.Height - scanLine;
+            float y = bmpHeight - textSize.Height - bottomMargin;
 
             g.DrawString(text, font, brush, x, y);
         }
